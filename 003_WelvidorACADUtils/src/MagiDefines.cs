@@ -40,6 +40,12 @@ namespace Welvidor.ACADUtils
             EWA_SYSTEMTYPE_UNDERPRESSURE = 1
         }
 
+        public enum ConnectorShapeType : int
+        {
+            e_ConnectorShapeType_Round,
+            e_ConnectorShapeType_Rectangular
+        }
+
         /// <summary>
         /// Covers only the seven valve, air-terminal and silencer classes. Any other class id
         /// returns an empty string.
