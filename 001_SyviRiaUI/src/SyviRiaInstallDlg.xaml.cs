@@ -257,13 +257,13 @@ namespace SyviRia.UI
 
             if (!is_component)
             {
-                SetMCSystemsCombo(MCSystemUnitL, null, MCSystemUnitCB, MagiDefines.EWA_SystemType.UnselectedSystemType);
+                SetMCSystemsCombo(MCSystemUnitL, null, MCSystemUnitCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE);
             }
 
-            SetMCSystemsCombo(MCSystemSupplyL, MCSystemSupplyImg, MCSystemSupplyCB, MagiDefines.EWA_SystemType.Supply);
-            SetMCSystemsCombo(MCSystemOutdoorL, MCSystemOutdoorImg, MCSystemOutdoorCB, MagiDefines.EWA_SystemType.Outdoor);
-            SetMCSystemsCombo(MCSystemExtractL, MCSystemExtractImg, MCSystemExtractCB, MagiDefines.EWA_SystemType.Extract);
-            SetMCSystemsCombo(MCSystemExhaustL, MCSystemExhaustImg, MCSystemExhaustCB, MagiDefines.EWA_SystemType.Exhaust);
+            SetMCSystemsCombo(MCSystemSupplyL, MCSystemSupplyImg, MCSystemSupplyCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY);
+            SetMCSystemsCombo(MCSystemOutdoorL, MCSystemOutdoorImg, MCSystemOutdoorCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR);
+            SetMCSystemsCombo(MCSystemExtractL, MCSystemExtractImg, MCSystemExtractCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT);
+            SetMCSystemsCombo(MCSystemExhaustL, MCSystemExhaustImg, MCSystemExhaustCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST);
 
             bool isEnabled = IsPartSelected() && (data.ACAD_CommandName == "IVPR_IMPORT_PRODUCT" || data.ACAD_CommandName == "IVPR_IMPORT_COMPONENT");
 
@@ -485,18 +485,18 @@ namespace SyviRia.UI
             {
                 switch (system_type_id)
                 {
-                case MagiDefines.EWA_SystemType.Supply:
+                case MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY:
                     img = "system_supply";
                     break;
-                case MagiDefines.EWA_SystemType.Outdoor:
+                case MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR:
                     img = "system_outdoor";
 
                     break;
-                case MagiDefines.EWA_SystemType.Extract:
+                case MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT:
                     img = "system_extract";
 
                     break;
-                case MagiDefines.EWA_SystemType.Exhaust:
+                case MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST:
                     img = "system_exhaust";
 
                     break;
@@ -620,11 +620,11 @@ namespace SyviRia.UI
                 if (!part.IsComponent)
                 {
                     //MagiCAD Systemb handling
-                    SetFromSystemComboToMCSystems(MCSystemUnitCB, MagiDefines.EWA_SystemType.UnselectedSystemType);
-                    SetFromSystemComboToMCSystems(MCSystemSupplyCB, MagiDefines.EWA_SystemType.Supply);
-                    SetFromSystemComboToMCSystems(MCSystemOutdoorCB, MagiDefines.EWA_SystemType.Outdoor);
-                    SetFromSystemComboToMCSystems(MCSystemExtractCB, MagiDefines.EWA_SystemType.Extract);
-                    SetFromSystemComboToMCSystems(MCSystemExhaustCB, MagiDefines.EWA_SystemType.Exhaust);
+                    SetFromSystemComboToMCSystems(MCSystemUnitCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE);
+                    SetFromSystemComboToMCSystems(MCSystemSupplyCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY);
+                    SetFromSystemComboToMCSystems(MCSystemOutdoorCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR);
+                    SetFromSystemComboToMCSystems(MCSystemExtractCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT);
+                    SetFromSystemComboToMCSystems(MCSystemExhaustCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST);
                 }
             }
 
@@ -711,7 +711,7 @@ namespace SyviRia.UI
                     // The second argument is true only for the component command.
                     if (data.Import(openFileDlg.FileName, data.ACAD_CommandName == "IVPR_IMPORT_COMPONENT"))
                     {
-                        data.SaveSettings();
+                        data.SaveSettings("");
                         FileNameTB.Content = data.ImportZipFile;
 
                         if (data.AHU != null)
@@ -736,11 +736,11 @@ namespace SyviRia.UI
             try
             {
                 //MagiCAD Systems handling
-                SetFromSystemComboToMCSystems(MCSystemUnitCB, MagiDefines.EWA_SystemType.UnselectedSystemType);
-                SetFromSystemComboToMCSystems(MCSystemSupplyCB, MagiDefines.EWA_SystemType.Supply);
-                SetFromSystemComboToMCSystems(MCSystemOutdoorCB, MagiDefines.EWA_SystemType.Outdoor);
-                SetFromSystemComboToMCSystems(MCSystemExtractCB, MagiDefines.EWA_SystemType.Extract);
-                SetFromSystemComboToMCSystems(MCSystemExhaustCB, MagiDefines.EWA_SystemType.Exhaust);
+                SetFromSystemComboToMCSystems(MCSystemUnitCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE);
+                SetFromSystemComboToMCSystems(MCSystemSupplyCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY);
+                SetFromSystemComboToMCSystems(MCSystemOutdoorCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR);
+                SetFromSystemComboToMCSystems(MCSystemExtractCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT);
+                SetFromSystemComboToMCSystems(MCSystemExhaustCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST);
 
 
                 double installation_height = 0;
@@ -772,16 +772,16 @@ namespace SyviRia.UI
                             switch (system_type)
                             {
                                 case "supply":
-                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.UnselectedSystemType, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Supply]);
+                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY]);
                                     break;
                                 case "outdoor":
-                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.UnselectedSystemType, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Outdoor]);
+                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR]);
                                     break;
                                 case "extract":
-                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.UnselectedSystemType, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Extract]);
+                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT]);
                                     break;
                                 case "exhaust":
-                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.UnselectedSystemType, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Exhaust]);
+                                    ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST]);
                                     break;
                             }
                         }
@@ -789,25 +789,25 @@ namespace SyviRia.UI
                         {
                             // For units, only slots that are still empty receive the dialog's
                             // current choice. Systems already set on a part are kept.
-                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.UnselectedSystemType) == "")
+                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE) == "")
                             {
-                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.UnselectedSystemType, data.MCSelectedSystems[MagiDefines.EWA_SystemType.UnselectedSystemType]);
+                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE]);
                             }
-                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.Supply) == "")
+                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY) == "")
                             {
-                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.Supply, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Supply]);
+                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY]);
                             }
-                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.Outdoor) == "")
+                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR) == "")
                             {
-                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.Outdoor, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Outdoor]);
+                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR]);
                             }
-                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.Extract) == "")
+                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT) == "")
                             {
-                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.Extract, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Extract]);
+                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT]);
                             }
-                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.Exhaust) == "")
+                            if (ivp_part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST) == "")
                             {
-                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.Exhaust, data.MCSelectedSystems[MagiDefines.EWA_SystemType.Exhaust]);
+                                ivp_part.SetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST, data.MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST]);
                             }
                         }
 
@@ -819,7 +819,7 @@ namespace SyviRia.UI
                 }
                 // Settings are saved before the selection check, so the chosen systems persist
                 // even when nothing is selected for export.
-                data.SaveSettings();
+                data.SaveSettings("");
 
                 // Only parts whose Selected checkbox is ticked count. Without at least one of them
                 // the dialog stays open.

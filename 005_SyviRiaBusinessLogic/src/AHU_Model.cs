@@ -74,7 +74,7 @@ namespace SyviRia.BusinessLogic
             {
                 return system_id;
             }
-            else if (system_type == MagiDefines.EWA_SystemType.NONE)
+            else if (system_type == MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE)
             {
                 if (MCProjectSystems.Count > 0) return MCProjectSystems[0].ID;
             }
@@ -123,11 +123,11 @@ namespace SyviRia.BusinessLogic
             // The map is rebuilt on every load and always holds all five keys, which the indexers
             // in SaveSettings rely on.
             MCSelectedSystems = new Dictionary<MagiDefines.EWA_SystemType, string>();
-            MCSelectedSystems[MagiDefines.EWA_SystemType.NONE] = VerifySystemID(MagiDefines.EWA_SystemType.NONE, unit_system_id);
-            MCSelectedSystems[MagiDefines.EWA_SystemType.Supply] = VerifySystemID(MagiDefines.EWA_SystemType.Supply, supply_system_id);
-            MCSelectedSystems[MagiDefines.EWA_SystemType.SupplyOutdoor] = VerifySystemID(MagiDefines.EWA_SystemType.SupplyOutdoor, outdoor_system_id);
-            MCSelectedSystems[MagiDefines.EWA_SystemType.Exhaust] = VerifySystemID(MagiDefines.EWA_SystemType.Exhaust, exhaust_system_id);
-            MCSelectedSystems[MagiDefines.EWA_SystemType.ExhaustInstallation] = VerifySystemID(MagiDefines.EWA_SystemType.ExhaustInstallation, extract_system_id);
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE, unit_system_id);
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY, supply_system_id);
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR, outdoor_system_id);
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST, exhaust_system_id);
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT, extract_system_id);
 
             // On failure, TryParse sets its out argument to 0. The value is then set again from
             // the constant, so an empty or unparsable entry such as "abc" gives 0 mm, not the
@@ -151,11 +151,11 @@ namespace SyviRia.BusinessLogic
 
                 // The project file name is stored first, so LoadSettings can tell later whether
                 // these IDs belong to the open project.
-                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Unit", MCSelectedSystems[MagiDefines.EWA_SystemType.NONE]);
-                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Supply", MCSelectedSystems[MagiDefines.EWA_SystemType.Supply]);
-                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Outdoor", MCSelectedSystems[MagiDefines.EWA_SystemType.SupplyOutdoor]);
-                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Exhaust", MCSelectedSystems[MagiDefines.EWA_SystemType.Exhaust]);
-                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Extract", MCSelectedSystems[MagiDefines.EWA_SystemType.ExhaustInstallation]);
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Unit", MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE]);
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Supply", MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY]);
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Outdoor", MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR]);
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Exhaust", MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST]);
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "MagiCADSystemID_Extract", MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT]);
                 // The height is written with current-culture formatting; see LoadSettings.
                 Registry.SetValue(@"HKEY_CURRENT_USER\" + AppConstants.RegistrySettings, RegistryPath + "InstallationHeightMM", InstallationHeight_mm.ToString());
 
@@ -172,11 +172,11 @@ namespace SyviRia.BusinessLogic
 
             // The unit's own entry is checked against the part's system type, not NONE, so the
             // fallback picks a system of that type.
-            MCSelectedSystems[MagiDefines.EWA_SystemType.NONE] = VerifySystemID(part.SystemTypeID, part.SystemID);
-            MCSelectedSystems[MagiDefines.EWA_SystemType.Supply] = VerifySystemID(MagiDefines.EWA_SystemType.Supply, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.Supply));
-            MCSelectedSystems[MagiDefines.EWA_SystemType.SupplyOutdoor] = VerifySystemID(MagiDefines.EWA_SystemType.SupplyOutdoor, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.SupplyOutdoor));
-            MCSelectedSystems[MagiDefines.EWA_SystemType.Exhaust] = VerifySystemID(MagiDefines.EWA_SystemType.Exhaust, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.Exhaust));
-            MCSelectedSystems[MagiDefines.EWA_SystemType.ExhaustInstallation] = VerifySystemID(MagiDefines.EWA_SystemType.ExhaustInstallation, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.ExhaustInstallation));
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE] = VerifySystemID(part.SystemTypeID, part.SystemID);
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY));
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR));
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST));
+            MCSelectedSystems[MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT] = VerifySystemID(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT, part.GetMagiCADSystem(MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT));
 
             // The part's Z coordinate is taken as the installation height.
             InstallationHeight_mm = part.Position.Z;
@@ -218,7 +218,7 @@ namespace SyviRia.BusinessLogic
         {
             // For NONE the same list instance is returned, not a copy, so changing the result
             // changes MCProjectSystems.
-            if (System_EWA_Type_ID == MagiDefines.EWA_SystemType.NONE) return MCProjectSystems;
+            if (System_EWA_Type_ID == MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE) return MCProjectSystems;
             return MCProjectSystems.FindAll(delegate(MagiCAD_Project_System sys) { return sys.SystemTypeID == System_EWA_Type_ID; } );
         }
 

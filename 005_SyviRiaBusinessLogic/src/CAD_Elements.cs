@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using Welvidor.CADAHU;
 using Welvidor.ACADUtils;
 using Welvidor.Utils;
+using Welvidor.Ext.Extensions;
 
 
 namespace SyviRia.BusinessLogic
@@ -106,14 +107,14 @@ namespace SyviRia.BusinessLogic
         public MagiDefines.EWA_SystemType GetSystemTypeEWA()
         {
             // This is a case-insensitive substring match, and the first match wins. For example,
-            // "Supply/Exhaust" yields SupplyAir, so the order of these checks matters.
+            // "Supply/Exhaust" yields EWA_SUBSYSTEMTYPE_SUPPLY, so the order of these checks matters.
             string type = base.SystemType.ToLowerInvariant();
-            if(type.Contains("supply")) return MagiDefines.EWA_SystemType.SupplyAir;
-            if(type.Contains("exhaust")) return MagiDefines.EWA_SystemType.ExhaustAir;
-            if(type.Contains("extract")) return MagiDefines.EWA_SystemType.ExtractAir;
-            if(type.Contains("outdoor")) return MagiDefines.EWA_SystemType.OutdoorAir;
+            if(type.Contains("supply")) return MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY;
+            if(type.Contains("exhaust")) return MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST;
+            if(type.Contains("extract")) return MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT;
+            if(type.Contains("outdoor")) return MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR;
 
-            return MagiDefines.EWA_SystemType.Undefined;
+            return MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE;
         }
         /// <summary>
         /// Returns without change unless the connection already has a real handle in the drawing. A
@@ -183,7 +184,7 @@ namespace SyviRia.BusinessLogic
 		}
 		[DataMember]
 		public string SystemID = string.Empty;
-		public MagiDefines.EWA_SystemType SystemTypeID = MagiDefines.EWA_SystemType.Undefined;
+		public MagiDefines.EWA_SystemType SystemTypeID = MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE;
 		public string TypeDefine = string.Empty;
 		public string UserCode = string.Empty;
         // ACAD Block name for this part if the part type is CUSTOM_OBJECT
@@ -197,7 +198,7 @@ namespace SyviRia.BusinessLogic
 		/// </summary>
 		public bool HasMagiCADSystem(MagiDefines.EWA_SystemType System_EWA_Type_ID)
 		{
-			if(System_EWA_Type_ID == MagiDefines.EWA_SystemType.Undefined ) return true;
+			if(System_EWA_Type_ID == MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE ) return true;
 			foreach (AHU_Connection connection in this.Connections)
 			{
 				MagiCAD_AHU_Connection mcon = connection as MagiCAD_AHU_Connection;
@@ -215,7 +216,7 @@ namespace SyviRia.BusinessLogic
 		/// </summary>
 		public string GetMagiCADSystem(MagiDefines.EWA_SystemType System_EWA_Type_ID)
 		{
-			if(System_EWA_Type_ID == MagiDefines.EWA_SystemType.Undefined ) return this.SystemID;
+			if(System_EWA_Type_ID == MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE ) return this.SystemID;
 			foreach (AHU_Connection connection in this.Connections)
 			{
 				MagiCAD_AHU_Connection mcon = connection as MagiCAD_AHU_Connection;

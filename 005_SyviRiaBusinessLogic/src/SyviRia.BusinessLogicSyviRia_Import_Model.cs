@@ -1,12 +1,12 @@
-using SyviRia.Welvidor.CADAHU;
-using SyviRia.Welvidor.Utils;
+using Welvidor.CADAHU;
+using Welvidor.Utils;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Windows.Media.Media3D;
 using System.Xml.XPath;
-using ApplicationException = SyviRia.Welvidor.Utils.ApplicationException;
+using ApplicationException = Welvidor.Utils.ApplicationException;
 
 namespace SyviRia.BusinessLogic
 {

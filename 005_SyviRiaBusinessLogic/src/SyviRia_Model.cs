@@ -1,6 +1,6 @@
-using SyviRia.Welvidor.ACADUtils;
-using SyviRia.Welvidor.CADAHU;
-using SyviRia.Welvidor.Utils;
+using Welvidor.ACADUtils;
+using Welvidor.CADAHU;
+using Welvidor.Utils;
 using Microsoft.Win32;
 
 namespace SyviRia.BusinessLogic

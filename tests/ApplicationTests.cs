@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using View = Autodesk.AutoCAD.GraphicsSystem.View;
+using SyviRia.ACADApplication;
+using SyviRia.BusinessLogic;
+using SyviRia.UI;
+using Welvidor.ACADUtils;
+using Xunit;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace SyviRia.Tests
+{
+    public class ApplicationTests
+    {
+        [Fact]
+        public void TerminateClearsTheTempFolderButKeepsAFileHeldOpen()
+        {
+            string loose = AppConstants.GetApplicationTempFilePath("loose.dxf");
+            string held = AppConstants.GetApplicationTempFilePath("held.dxf");
+            File.WriteAllText(loose, "0\nEOF\n");
+
+            using (new FileStream(held, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                new ACADCommands().Terminate();
+
+                Assert.False(File.Exists(loose));
+                Assert.True(File.Exists(held));
+            }
+            File.Delete(held);
+        }
+
+        [Fact]
+        public void ImportCommandsSaveTheZipFileAndViewDataSavesNothing()
+        {
+            string zipFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
+            SyviRia_Model product = new SyviRia_Model(AppConstants.ACAD_Command_ImportProduct);
+            product.ImportZipFile = zipFile;
+            product.SaveSettings("");
+
+            Assert.Equal(zipFile, new SyviRia_Model(AppConstants.ACAD_Command_ImportComponent).ImportZipFile);
+
+            SyviRia_Model view = new SyviRia_Model(AppConstants.ACAD_Command_ViewData);
+            view.ImportZipFile = "other.zip";
+            view.SaveSettings("");
+
+            Assert.Equal(zipFile, new SyviRia_Model(AppConstants.ACAD_Command_ViewData).ImportZipFile);
+        }
+
+        [Fact]
+        public void ImportRefusesAnEmptyNameAndAMissingFile()
+        {
+            SyviRia_Model model = new SyviRia_Model(AppConstants.ACAD_Command_ImportProduct);
+            model.ImportZipFile = "previous.zip";
+
+            Assert.False(model.Import("", false));
+            Assert.False(model.Import(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip"), false));
+            Assert.Equal("previous.zip", model.ImportZipFile);
+        }
+
+        private class MouseControl : GraphicsSystemPreviewControl
+        {
+            public void Drag(MouseButtons button)
+            {
+                OnMouseDown(new MouseEventArgs(button, 1, 20, 20, 0));
+                OnMouseMove(new MouseEventArgs(button, 0, 60, 50, 0));
+                OnMouseUp(new MouseEventArgs(button, 1, 60, 50, 0));
+            }
+
+            public void Wheel(int delta)
+            {
+                OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 50, 50, delta));
+            }
+        }
+
+        [Fact]
+        public void PreviewControlOrbitsPansAndZoomsThePreview()
+        {
+            using (MouseControl control = new MouseControl { Size = new System.Drawing.Size(100, 100) })
+            using (GraphicsSystemPreview preview = new GraphicsSystemPreview())
+            {
+                preview.Init(Application.DocumentManager.MdiActiveDocument, control.Handle);
+                control.SetGSPreview(preview);
+                View view = (View)typeof(GraphicsSystemPreview).GetField("view", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(preview);
+
+                var position = view.Position;
+                control.Drag(MouseButtons.Left);
+                Assert.NotEqual(position, view.Position);
+
+                var target = view.Target;
+                control.Drag(MouseButtons.Middle);
+                Assert.NotEqual(target, view.Target);
+
+                double fieldWidth = view.FieldWidth;
+                control.Wheel(120);
+                Assert.True(view.FieldWidth < fieldWidth);
+            }
+        }
+    }
+}
