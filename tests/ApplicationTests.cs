@@ -14,6 +14,18 @@ namespace SyviRia.Tests
     public class ApplicationTests
     {
         [Fact]
+        public void InitializeLoadsTheBuiltMenuOnce()
+        {
+            string cuix = AppConstants.GetCUIXFilePath();
+            Assert.True(File.Exists(cuix), cuix);
+
+            new ACADCommands().Initialize();
+            new ACADCommands().Initialize();
+
+            Assert.Single(Autodesk.AutoCAD.ApplicationServices.Application.LoadedPartialMenus, cuix);
+        }
+
+        [Fact]
         public void TerminateClearsTheTempFolderButKeepsAFileHeldOpen()
         {
             string loose = AppConstants.GetApplicationTempFilePath("loose.dxf");
