@@ -25,9 +25,11 @@ namespace Welvidor.ACADUtils
 
         public void Init(Document document, IntPtr windowHandle)
         {
-            Manager manager = document.GraphicsManager;
-            device = manager.CreateAutoCADDevice(windowHandle);
-            model = manager.CreateAutoCADModel();
+            KernelDescriptor descriptor = new KernelDescriptor();
+            descriptor.addRequirement(Autodesk.AutoCAD.UniqueString.Intern("3D Drawing"));
+            GraphicsKernel kernel = Manager.AcquireGraphicsKernel(descriptor);
+            device = document.GraphicsManager.CreateAutoCADDevice(kernel, windowHandle);
+            model = document.GraphicsManager.CreateAutoCADModel(kernel);
             view = new View();
             device.Add(view);
         }

@@ -41,17 +41,48 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     }
 }
 
+namespace Autodesk.AutoCAD
+{
+    public sealed class UniqueString
+    {
+        private UniqueString(string value)
+        {
+            Value = value;
+        }
+
+        public string Value { get; }
+
+        public static UniqueString Intern(string value) => new UniqueString(value);
+    }
+}
+
 namespace Autodesk.AutoCAD.GraphicsSystem
 {
+    public class KernelDescriptor
+    {
+        private readonly List<string> requirements = new List<string>();
+
+        public void addRequirement(UniqueString capability) => requirements.Add(capability.Value);
+    }
+
+    public class GraphicsKernel
+    {
+        internal GraphicsKernel()
+        {
+        }
+    }
+
     public class Manager
     {
         internal Manager()
         {
         }
 
-        public Device CreateAutoCADDevice(IntPtr handle) => new Device();
+        public static GraphicsKernel AcquireGraphicsKernel(KernelDescriptor descriptor) => new GraphicsKernel();
 
-        public Model CreateAutoCADModel() => new Model();
+        public Device CreateAutoCADDevice(GraphicsKernel kernel, IntPtr handle) => new Device();
+
+        public Model CreateAutoCADModel(GraphicsKernel kernel) => new Model();
     }
 
     public class Model : IDisposable
