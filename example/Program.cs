@@ -47,8 +47,7 @@ namespace SyviRia.Example
             }
 
             application.Terminate();
-            string tempFolder = Path.GetDirectoryName(AppConstants.GetApplicationTempFilePath("x").Replace('\\', Path.DirectorySeparatorChar));
-            Console.WriteLine("Temp folder cleared: " + (Directory.GetFiles(tempFolder).Length == 0));
+            Console.WriteLine("Temp folder cleared: " + (Directory.GetFiles(AppConstants.GetApplicationTempFilePath("")).Length == 0));
             return 0;
         }
     }
