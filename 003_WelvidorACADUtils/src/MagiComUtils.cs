@@ -129,9 +129,7 @@ namespace Welvidor.ACADUtils
                 new XElement("ProductCode", productCode),
                 new XElement("SystemID", systemId),
                 new XElement("Layer", layer),
-                XCoordinates("Position", position.X, position.Y, position.Z),
-                XCoordinates("Direction", direction.X, direction.Y, direction.Z),
-                XCoordinates("Normal", normal.X, normal.Y, normal.Z)), out partHandle));
+                XPlacement(position, direction, normal)), out partHandle));
             return partHandle;
         }
 
@@ -163,9 +161,7 @@ namespace Welvidor.ACADUtils
                     new XAttribute("diameter", c.Diameter),
                     new XAttribute("width", c.Width),
                     new XAttribute("height", c.Height),
-                    XCoordinates("Position", c.Position.X, c.Position.Y, c.Position.Z),
-                    XCoordinates("Direction", c.Direction.X, c.Direction.Y, c.Direction.Z),
-                    XCoordinates("Normal", c.Normal.X, c.Normal.Y, c.Normal.Z)))), out stubHandle));
+                    XPlacement(c.Position, c.Direction, c.Normal)))), out stubHandle));
             return stubHandle;
         }
 
@@ -197,13 +193,9 @@ namespace Welvidor.ACADUtils
             return Call(() => magiCOM.MovePart(Xml("MovePart",
                 XHandles(partHandles),
                 new XElement("From",
-                    XCoordinates("Position", fromPosition.X, fromPosition.Y, fromPosition.Z),
-                    XCoordinates("Direction", fromDirection.X, fromDirection.Y, fromDirection.Z),
-                    XCoordinates("Normal", fromNormal.X, fromNormal.Y, fromNormal.Z)),
+                    XPlacement(fromPosition, fromDirection, fromNormal)),
                 new XElement("To",
-                    XCoordinates("Position", toPosition.X, toPosition.Y, toPosition.Z),
-                    XCoordinates("Direction", toDirection.X, toDirection.Y, toDirection.Z),
-                    XCoordinates("Normal", toNormal.X, toNormal.Y, toNormal.Z)))));
+                    XPlacement(toPosition, toDirection, toNormal)))));
         }
 
         /// <summary>
@@ -266,6 +258,15 @@ namespace Welvidor.ACADUtils
         private static XElement XCoordinates(string name, double x, double y, double z)
         {
             return new XElement(name, new XAttribute("x", x), new XAttribute("y", y), new XAttribute("z", z));
+        }
+
+        /// <summary>A part's placement: its position, direction and normal.</summary>
+        private static XElement[] XPlacement(Point3D position, Vector3D direction, Vector3D normal)
+        {
+            return new[] {
+                XCoordinates("Position", position.X, position.Y, position.Z),
+                XCoordinates("Direction", direction.X, direction.Y, direction.Z),
+                XCoordinates("Normal", normal.X, normal.Y, normal.Z) };
         }
 
         private static IEnumerable<XElement> XHandles(AcadHandlesList partHandles)
