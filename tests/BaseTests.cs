@@ -18,6 +18,7 @@ namespace SyviRia.Tests
             Assert.Equal("MagiCAD is not loaded", magiCOM.GetLastCallString());
             magiCOM.TrackCalls = false;
             Assert.Equal("", magiCOM.GetLastCallString());
+            Assert.Equal("MagiCAD is not loaded", Assert.Throws<Welvidor.Utils.ApplicationException>(() => magiCOM.GetVersion()).Message);
             Assert.False(MagiComUtils.GetMagiComUtilsInstance().IsMagiCADLoaded(20140400));
         }
 
@@ -37,7 +38,7 @@ namespace SyviRia.Tests
                 Assert.Equal(12.5, properties.GetPropertyValue<double>("Qv_set_ls"));
                 Assert.False(properties.HasProperty("dp_set_Pa"));
                 Assert.Equal(7.0, properties.GetPropertyValue("dp_set_Pa", 7.0));
-                Assert.Equal(0.0, properties.GetPropertyValue<double>("dp_set_Pa"));
+                Assert.Throws<Welvidor.Utils.ApplicationException>(() => properties.GetPropertyValue<double>("dp_set_Pa"));
             }
             finally
             {

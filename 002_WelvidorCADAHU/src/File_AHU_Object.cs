@@ -212,8 +212,7 @@ namespace Welvidor.CADAHU
             AHU_Property property = GetProperty(_id);
             if (property != null)
                 return property.GetValue<T>();
-            new ApplicationException(String.Format("GetPropertyValue: Property with id={0} do not exist", _id));
-            return default(T);
+            throw new ApplicationException(String.Format("GetPropertyValue: Property with id={0} do not exist", _id));
         }
         /// <summary>
         /// The fallback is used only when no property has this ID. A property that exists is

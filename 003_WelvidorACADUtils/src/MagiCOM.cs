@@ -34,8 +34,15 @@ namespace Welvidor.ACADUtils
             }
 
             // Runs after the attach attempt so that a failed attach records "MagiCAD is not
-            // loaded" as the last call string.
-            CheckLoaded();
+            // loaded" as the last call string. The wrapper is still made; IsLoaded then reports
+            // false, and each call to MagiCAD throws.
+            try
+            {
+                CheckLoaded();
+            }
+            catch (Welvidor.Utils.ApplicationException)
+            {
+            }
         }
 
         // Adds calls to debug string. Disabled by default because the strings need memory
@@ -127,7 +134,7 @@ namespace Welvidor.ACADUtils
             if (check_failed)
             {
                 mCallTrackerStr = "MagiCAD is not loaded";
-                _ = new Welvidor.Utils.ApplicationException(mCallTrackerStr);
+                throw new Welvidor.Utils.ApplicationException(mCallTrackerStr);
             }
         }
 
@@ -598,8 +605,8 @@ namespace Welvidor.ACADUtils
         }
 
         /// <summary>
-        /// Always fetches MagiCAD's last error text, even when err is not negative. The message is
-        /// only parsed when err is negative and LogErrors is on.
+        /// Always fetches MagiCAD's last error text, even when err is not negative. Only when err is
+        /// negative and LogErrors is on is the message parsed and thrown as a MagiCOMException.
         /// </summary>
         private void CheckCOMResult(int err)
         {
@@ -642,7 +649,7 @@ namespace Welvidor.ACADUtils
                     exceptionMsg = magicom_full_error;
                 }
 
-                _ = new MagiCOMException(exceptionMsg, err, magicom_last_error, mCallTrackerStr);
+                throw new MagiCOMException(exceptionMsg, err, magicom_last_error, mCallTrackerStr);
             }
         }
 

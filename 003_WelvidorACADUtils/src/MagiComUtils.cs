@@ -10,7 +10,8 @@ namespace Welvidor.ACADUtils
     /// <summary>
     /// The plug-in's one MagiCOM connection, with the calls the business logic and the dialog
     /// make: each builds its MagiCOM call (the XML parameters where it takes them) and reads the
-    /// answer. A failed call gives an empty or default answer; MagiCOM has already reported it.
+    /// answer. With no MagiCAD a call gives an empty or default answer. A call that MagiCAD
+    /// fails throws MagiCOMException while LogErrors is on, else it gives that answer too.
     /// </summary>
     public class MagiComUtils
     {
@@ -64,7 +65,8 @@ namespace Welvidor.ACADUtils
 
         /// <summary>
         /// A part attribute typed string, double, Point3D or Vector3D. An empty handle reads an
-        /// attribute of the drawing. A failed call gives what MagiCOM answers then ("", 0, origin).
+        /// attribute of the drawing. A failed call that does not throw gives what MagiCOM answers
+        /// then ("", 0, origin).
         /// </summary>
         public T GetPartAttribute<T>(string partHandle, string attName)
         {
@@ -105,11 +107,17 @@ namespace Welvidor.ACADUtils
 
         /// <summary>
         /// The custom extents in the part's own coordinates; the points change only when both are read.
+        /// A part may have none, so they are probed with error logging off, and false tells.
         /// </summary>
         public bool GetPartCustomExtents(string partHandle, ref Point3D minPoint, ref Point3D maxPoint)
         {
-            if (!TryGetPartAttribute(partHandle, "/part/customextents/min", out Point3D min) ||
-                !TryGetPartAttribute(partHandle, "/part/customextents/max", out Point3D max))
+            bool logErrors = LogErrors;
+            LogErrors = false;
+            Point3D max = new Point3D();
+            bool found = TryGetPartAttribute(partHandle, "/part/customextents/min", out Point3D min) &&
+                         TryGetPartAttribute(partHandle, "/part/customextents/max", out max);
+            LogErrors = logErrors;
+            if (!found)
                 return false;
             minPoint = min;
             maxPoint = max;
@@ -199,8 +207,8 @@ namespace Welvidor.ACADUtils
         }
 
         /// <summary>
-        /// MagiCOM itself reaches MagiCAD without looking whether it is attached; with no MagiCAD
-        /// a call counts as failed here and is not made.
+        /// MagiCOM throws when MagiCAD is not attached; here, with no MagiCAD, a call counts as
+        /// failed and is not made.
         /// </summary>
         private bool Call(Func<int> call)
         {

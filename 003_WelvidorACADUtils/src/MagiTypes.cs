@@ -4,8 +4,8 @@ using System.Windows.Media.Media3D;
 namespace Welvidor.ACADUtils
 {
     /// <summary>
-    /// A failed MagiCOM call. Like the ApplicationException it derives from, it reports itself when
-    /// it is created; the code that fills it does not throw it.
+    /// A failed MagiCOM call, thrown by MagiCOM while LogErrors is on. Like the ApplicationException
+    /// it derives from, it reports itself when it is created.
     /// </summary>
     public class MagiCOMException : Welvidor.Utils.ApplicationException
     {

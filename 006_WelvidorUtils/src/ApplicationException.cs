@@ -4,8 +4,8 @@ using System.Diagnostics;
 namespace Welvidor.Utils
 {
     /// <summary>
-    /// Reports a problem and lets the caller go on: the code creates it without throwing, so the
-    /// constructor itself records the message. It can still be thrown or shown like any exception.
+    /// Reports a problem: the constructor itself records the message, so the code can create it
+    /// and go on, or throw or show it like any exception.
     /// </summary>
     public class ApplicationException : Exception
     {
