@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Windows.Forms;
 using View = Autodesk.AutoCAD.GraphicsSystem.View;
 using SyviRia.ACADApplication;
@@ -43,26 +45,46 @@ namespace SyviRia.Tests
         }
 
         [Fact]
+        public void ModelRefusesToStartWithoutMagiCAD()
+        {
+            Exception e = Assert.Throws<Exception>(() => new SyviRia_Model(AppConstants.ACAD_Command_ImportProduct));
+            Assert.StartsWith("Please, load the MagiCAD", e.Message);
+        }
+
+        /// <summary>
+        /// The model as its constructor builds it once MagiCAD is loaded: MagiCOM access and the
+        /// saved settings. With no MagiCAD here the constructor itself refuses.
+        /// </summary>
+        private static SyviRia_Model ModelPastTheMagiCADCheck(string command)
+        {
+            SyviRia_Model model = (SyviRia_Model)FormatterServices.GetUninitializedObject(typeof(SyviRia_Model));
+            model.ACAD_CommandName = command;
+            typeof(AHU_Model).GetField("MagiComUtils", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, MagiComUtils.GetMagiComUtilsInstance());
+            model.LoadSettings("", "Ductwork");
+            return model;
+        }
+
+        [Fact]
         public void ImportCommandsSaveTheZipFileAndViewDataSavesNothing()
         {
             string zipFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
-            SyviRia_Model product = new SyviRia_Model(AppConstants.ACAD_Command_ImportProduct);
+            SyviRia_Model product = ModelPastTheMagiCADCheck(AppConstants.ACAD_Command_ImportProduct);
             product.ImportZipFile = zipFile;
             product.SaveSettings("");
 
-            Assert.Equal(zipFile, new SyviRia_Model(AppConstants.ACAD_Command_ImportComponent).ImportZipFile);
+            Assert.Equal(zipFile, ModelPastTheMagiCADCheck(AppConstants.ACAD_Command_ImportComponent).ImportZipFile);
 
-            SyviRia_Model view = new SyviRia_Model(AppConstants.ACAD_Command_ViewData);
+            SyviRia_Model view = ModelPastTheMagiCADCheck(AppConstants.ACAD_Command_ViewData);
             view.ImportZipFile = "other.zip";
             view.SaveSettings("");
 
-            Assert.Equal(zipFile, new SyviRia_Model(AppConstants.ACAD_Command_ViewData).ImportZipFile);
+            Assert.Equal(zipFile, ModelPastTheMagiCADCheck(AppConstants.ACAD_Command_ViewData).ImportZipFile);
         }
 
         [Fact]
         public void ImportRefusesAnEmptyNameAndAMissingFile()
         {
-            SyviRia_Model model = new SyviRia_Model(AppConstants.ACAD_Command_ImportProduct);
+            SyviRia_Model model = ModelPastTheMagiCADCheck(AppConstants.ACAD_Command_ImportProduct);
             model.ImportZipFile = "previous.zip";
 
             Assert.False(model.Import("", false));

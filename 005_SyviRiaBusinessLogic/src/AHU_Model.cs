@@ -46,7 +46,7 @@ namespace SyviRia.BusinessLogic
             // The argument is the lowest accepted release, given as a packed number.
             if (!MagiComUtils.IsMagiCADLoaded(20140400))
             {
-                Exception e = new Exception("Please, load the MagiCAD 2014.4 or newer and open the MagiCAD project.");
+                throw new Exception("Please, load the MagiCAD 2014.4 or newer and open the MagiCAD project.");
             }
 
             // An empty prefix puts the value names directly under the settings key. "Ductwork"

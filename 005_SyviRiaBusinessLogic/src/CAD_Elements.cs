@@ -303,7 +303,7 @@ namespace SyviRia.BusinessLogic
 					this.SystemID, 
 					ACADUtils.TransformByUCS(this.Position),
 					ACADUtils.TransformByUCS(this.Direction),
-					this.Normal,
+					ACADUtils.TransformByUCS(this.Normal),
 					this.MagiPartType,
 					this.ProductCode,
 					"0");
@@ -418,8 +418,7 @@ namespace SyviRia.BusinessLogic
 		}
 	    public virtual bool Install()
 	    {
-	        new Welvidor.Utils.ApplicationException("Not implemented");
-	        return false;
+	        throw new Welvidor.Utils.ApplicationException("Not implemented");
 	    }
 	}
 }

@@ -31,7 +31,7 @@ namespace SyviRia.BusinessLogic
                 // The path is resolved relative to the navigator's current node. The x, y and z
                 // attributes are parsed with the invariant culture, so "1.5" reads the same under
                 // any Windows locale.
-                new ApplicationException(string.Format("{0}/{1} is missing.", navigator.Value, element_name));
+                throw new ApplicationException(string.Format("{0}/{1} is missing.", navigator.Value, element_name));
             }
 
             double X = double.Parse(ElementNavigator.GetAttribute("x", ""), CultureInfo.InvariantCulture);
@@ -48,7 +48,7 @@ namespace SyviRia.BusinessLogic
 
             if (ElementNavigator == null)
             {
-                new ApplicationException(string.Format("{0}/{1} is missing.", navigator.Value, element_name));
+                throw new ApplicationException(string.Format("{0}/{1} is missing.", navigator.Value, element_name));
             }
 
             double X = double.Parse(ElementNavigator.GetAttribute("x", ""), CultureInfo.InvariantCulture);
@@ -90,7 +90,8 @@ namespace SyviRia.BusinessLogic
                 }
             }
 
-            RetVal = true;
+            // An archive with no .xml entry has nothing to import.
+            RetVal = xmlFilePath != "";
 
             return RetVal;
         }
@@ -231,13 +232,13 @@ namespace SyviRia.BusinessLogic
 
                 if (string.IsNullOrEmpty(ac.ID))
                 {
-                    new ApplicationException(string.Format("Connection id is missing"));
+                    throw new ApplicationException(string.Format("Connection id is missing"));
                 }
 
                 string syst_type = connection.GetAttribute("systemtype", "");
 
                 // The export encodes the system type as a digit: 0 supply, 1 outdoor, 2 exhaust, 3
-                // extract. Any other code leaves SystemType at its default.
+                // extract. Any other code is an error.
                 switch (syst_type)
                 {
                     case "0":
@@ -253,8 +254,7 @@ namespace SyviRia.BusinessLogic
                         ac.SystemType = "extract";
                         break;
                     default:
-                        new ApplicationException(string.Format("Unknown connections system type {0} for the connection with id={1}", syst_type, ac.ID));
-                        break;
+                        throw new ApplicationException(string.Format("Unknown connections system type {0} for the connection with id={1}", syst_type, ac.ID));
                 }
 
                 string connectiontype = connection.GetAttribute("connectiontype", "");
@@ -267,12 +267,12 @@ namespace SyviRia.BusinessLogic
                     {
                         // The rectangular size property is written as "WidthxHeight" in mm, for
                         // example "500x300".
-                        ac.SetRectangularDimensions(double.Parse(node.GetAttribute("width", "")), double.Parse(node.GetAttribute("height", "")));
+                        ac.SetRectangularDimensions(double.Parse(node.GetAttribute("width", ""), CultureInfo.InvariantCulture), double.Parse(node.GetAttribute("height", ""), CultureInfo.InvariantCulture));
                         ac.Properties.Add(new AHU_Property("size", "WidthxHeight", string.Format("{0}x{1}", ac.Width, ac.Height), "mm"));
                     }
                     else
                     {
-                        new ApplicationException(string.Format("Rectangular area is missing for the connection with id={0}", ac.ID));
+                        throw new ApplicationException(string.Format("Rectangular area is missing for the connection with id={0}", ac.ID));
                     }
                 }
                 else if (connectiontype == "c")
@@ -281,17 +281,17 @@ namespace SyviRia.BusinessLogic
 
                     if (node != null)
                     {
-                        ac.SetRoundDimensions(double.Parse(node.Value));
+                        ac.SetRoundDimensions(double.Parse(node.Value, CultureInfo.InvariantCulture));
                         ac.Properties.Add(new AHU_Property("size", "Diameter", ac.Diameter.ToString(), "mm"));
                     }
                     else
                     {
-                        new ApplicationException(string.Format("Circular area is missing for the connection with id={0}", ac.ID));
+                        throw new ApplicationException(string.Format("Circular area is missing for the connection with id={0}", ac.ID));
                     }
                 }
                 else
                 {
-                    new ApplicationException(string.Format("Unknown connections type {0} for the connection with id={1}", connectiontype, ac.ID));
+                    throw new ApplicationException(string.Format("Unknown connections type {0} for the connection with id={1}", connectiontype, ac.ID));
                 }
 
                 // Positions and vectors are in the module's own coordinate system. The part itself
@@ -333,7 +333,7 @@ namespace SyviRia.BusinessLogic
 
             if (part.Connections.Count == 0)
             {
-                new ApplicationException(string.Format("Connections not found."));
+                throw new ApplicationException(string.Format("Connections not found."));
             }
         }
 
@@ -370,7 +370,7 @@ namespace SyviRia.BusinessLogic
 
                     if (string.IsNullOrEmpty(part.DxfFileName))
                     {
-                        new ApplicationException(string.Format("refdxf is missing"));
+                        throw new ApplicationException(string.Format("refdxf is missing"));
                     }
 
                     part.Type = int.Parse(module.GetAttribute("type", ""));
@@ -401,7 +401,7 @@ namespace SyviRia.BusinessLogic
 
             if (AHU.Count == 0)
             {
-                new ApplicationException(string.Format("There are no modules exported."));
+                throw new ApplicationException(string.Format("There are no modules exported."));
             }
         }
 

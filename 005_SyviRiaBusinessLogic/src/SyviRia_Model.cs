@@ -99,7 +99,7 @@ namespace SyviRia.BusinessLogic
                             IVPart = JSonSerializeUtils.DeserializeObject<IV_Produkt_Magi_Part>(serializedData);
 
                             if ((IVPart != null && !only_unit) ||
-                                (only_unit && IVPart.IsUnit))
+                                (IVPart != null && only_unit && IVPart.IsUnit))
                             {
                                 // The handle and MagiCAD attributes come from the current drawing,
                                 // not from the stored JSON.
