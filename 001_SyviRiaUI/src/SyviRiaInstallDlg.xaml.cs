@@ -167,6 +167,8 @@ namespace SyviRia.UI
                 {
                     if (entity != null)
                     {
+                        // The preview's block references and arrows leave the drawing with it.
+                        entity.Erase();
                         entity.Dispose();
                     }
                 }
@@ -190,21 +192,22 @@ namespace SyviRia.UI
 
         private void UpdaatePartsList()
         {
+            // While this flag is set, SelectionChanged writes neither the height text box into
+            // Position.Z nor the system combos into the part. Without it, clearing and repopulating
+            // the list would copy the stale values of another part onto the current one.
+            loadingPartList = true;
+
             // The source is cleared first so that the list rebuilds even when the same collection
             // is assigned again.
             AHUPartsLV.ItemsSource = null;
 
             if (IsPartSelected())
             {
-                // While this flag is set, SelectionChanged does not write the height text box into
-                // Position.Z. Without it, repopulating the list would copy the stale text of
-                // another part onto the current one.
-                loadingPartList = true;
                 AHUPartsLV.ItemsSource = data.AHU;
                 AHUPartsLV.SelectedIndex = current_part_index;
                 AHUPartsLV.ScrollIntoView(data.AHU[current_part_index]);
-                loadingPartList = false;
             }
+            loadingPartList = false;
         }
 
         private bool UpdatePart()
@@ -581,9 +584,10 @@ namespace SyviRia.UI
 
             system_combobox.IsEnabled = isEnabled;
         }
-        private void SetFromSystemComboToMCSystems(ComboBox system_combobox, MagiDefines.EWA_SystemType system_type_id)
+        private void SetFromSystemComboToMCSystems(ComboBox system_combobox, MagiDefines.EWA_SystemType system_type_id, bool selection_required = false)
         {
-            // A selection is stored both as the dialog-wide default and on the current part.
+            // A selection is stored both as the dialog-wide default and on the current part. An
+            // enabled combo with no selection stops only an installation, which needs a system.
             if (system_combobox.SelectedValue != null)
             {
                 string selected_system_id = system_combobox.SelectedValue.ToString();
@@ -597,9 +601,9 @@ namespace SyviRia.UI
             }
             else
             {
-                if (system_combobox.IsEnabled)
+                if (system_combobox.IsEnabled && selection_required)
                 {
-                    new Welvidor.Utils.ApplicationException("MagiCAD system is not selected.");
+                    throw new Welvidor.Utils.ApplicationException("MagiCAD system is not selected.");
                 }
             }
         }
@@ -614,7 +618,7 @@ namespace SyviRia.UI
         {
             //Installation height handling
             IV_Produkt_Magi_Part part = null;
-            if (IsPartSelected())
+            if (IsPartSelected() && !loadingPartList)
             {
                 part = (IV_Produkt_Magi_Part)data.AHU[current_part_index];
                 if (!part.IsComponent)
@@ -634,9 +638,8 @@ namespace SyviRia.UI
             {
                 new Welvidor.Utils.ApplicationException("Please, enter the installation height");
             }
-            // The height can be written while the text does not parse, and TryParse then leaves
-            // installation_height at 0.
-            if (current_part_index > -1 && !loadingPartList)
+            // Text that does not parse leaves the part's height as it was.
+            else if (current_part_index > -1 && !loadingPartList)
             {
                 ((IV_Produkt_Magi_Part)data.AHU[current_part_index]).Position.Z = installation_height;
             }
@@ -736,17 +739,17 @@ namespace SyviRia.UI
             try
             {
                 //MagiCAD Systems handling
-                SetFromSystemComboToMCSystems(MCSystemUnitCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE);
-                SetFromSystemComboToMCSystems(MCSystemSupplyCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY);
-                SetFromSystemComboToMCSystems(MCSystemOutdoorCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR);
-                SetFromSystemComboToMCSystems(MCSystemExtractCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT);
-                SetFromSystemComboToMCSystems(MCSystemExhaustCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST);
+                SetFromSystemComboToMCSystems(MCSystemUnitCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE, true);
+                SetFromSystemComboToMCSystems(MCSystemSupplyCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY, true);
+                SetFromSystemComboToMCSystems(MCSystemOutdoorCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR, true);
+                SetFromSystemComboToMCSystems(MCSystemExtractCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXTRACT, true);
+                SetFromSystemComboToMCSystems(MCSystemExhaustCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_EXHAUST, true);
 
 
                 double installation_height = 0;
                 if (!double.TryParse(InstallationHeightTB.Text, out installation_height))
                 {
-                    new Welvidor.Utils.ApplicationException("Please, enter the installation height");
+                    throw new Welvidor.Utils.ApplicationException("Please, enter the installation height");
                 }
                 if (IsPartSelected())
                 {

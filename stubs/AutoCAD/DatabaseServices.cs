@@ -130,12 +130,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void RollBack(long firstHandle)
         {
             foreach (long handle in objects.Keys.Where(h => h >= firstHandle).ToList())
-            {
-                DBObject obj = objects[handle];
-                objects.Remove(handle);
-                if (!obj.OwnerId.IsNull && objects.TryGetValue(obj.OwnerId.Handle.Value, out DBObject owner))
-                    owner.RemoveChild(obj.ObjectId);
-            }
+                Remove(objects[handle]);
+        }
+
+        /// <summary>Removes the object, and its entry in its owner.</summary>
+        internal void Remove(DBObject obj)
+        {
+            objects.Remove(obj.Handle.Value);
+            if (!obj.OwnerId.IsNull && objects.TryGetValue(obj.OwnerId.Handle.Value, out DBObject owner))
+                owner.RemoveChild(obj.ObjectId);
         }
     }
 
@@ -209,6 +212,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Close()
         {
+        }
+
+        /// <summary>Takes the object out of its database.</summary>
+        public void Erase()
+        {
+            Database.Remove(this);
         }
 
         /// <summary>A copy that belongs to no database.</summary>
