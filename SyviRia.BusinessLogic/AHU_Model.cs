@@ -272,7 +272,7 @@ namespace SyviRia.BusinessLogic
                 part.Properties.Add(new AHU_Property("", "Unit weight", "100", "kg"));
                 AHU_Property flow = new AHU_Property("Qv_set_ls", "Airflow", "1", "l/s");
                 AHU_Property pressure = new AHU_Property("dp_set_Pa", "Pressure drop", "300", "Pa");
-                AHU_Property soung_dB = new AHU_Property("SoundGeneration_dB", "Sound generation", "63 63 78 65 64 59 54 53", "dB");
+                AHU_Property sound_dB = new AHU_Property("SoundGeneration_dB", "Sound generation", "63 63 78 65 64 59 54 53", "dB");
                 AHU_Property size = new AHU_Property("size", "Size", "", "mm");
                 
                 MagiCAD_AHU_Connection supply = null;
@@ -311,10 +311,10 @@ namespace SyviRia.BusinessLogic
                 extract.Properties.Add(pressure);
                 outdoor.Properties.Add(pressure);
 
-                supply.Properties.Add(soung_dB);
-                exhaust.Properties.Add(soung_dB);
-                extract.Properties.Add(soung_dB);
-                outdoor.Properties.Add(soung_dB);
+                supply.Properties.Add(sound_dB);
+                exhaust.Properties.Add(sound_dB);
+                extract.Properties.Add(sound_dB);
+                outdoor.Properties.Add(sound_dB);
 
                 supply.Properties.Add(size);
                 exhaust.Properties.Add(size);
@@ -343,10 +343,10 @@ namespace SyviRia.BusinessLogic
         {
             string file = TestOutputFile + "datacontract.xml";
             string file2 = TestOutputFile + "datacontract_copy.xml";
-            string file3 = TestOutputFile + "datacontract.xsd";
+            string schema_file = TestOutputFile + "datacontract.xsd";
 
             /* WRITE OBJECT */
-            DataContractSerializeUtils.WriteObjectSchema<AHU_Parts>(file3);
+            DataContractSerializeUtils.WriteObjectSchema<AHU_Parts>(schema_file);
             DataContractSerializeUtils.SerializeObject<AHU_Parts>(AHU, file);
 
             AHU_Parts part_copy = DataContractSerializeUtils.DeserializeObject<AHU_Parts>(file);
@@ -363,10 +363,10 @@ namespace SyviRia.BusinessLogic
 
         private bool Test_CADAHU_JSON_DataContract_Serialization()
         {
-            string file3 = TestOutputFile + "json_datacontract.txt";
+            string file = TestOutputFile + "json_datacontract.txt";
 
             string jsonString = JSonSerializeUtils.SerializeObject<AHU_Parts>(AHU);
-            System.IO.File.WriteAllText(file3, jsonString);
+            System.IO.File.WriteAllText(file, jsonString);
 
             // The JSON round trip is compared in memory. Only the first serialization is written
             // to disk.

@@ -194,7 +194,7 @@ namespace SyviRia.BusinessLogic
 		public Magi_Part(): base() { }
 
 		/// <summary>
-		/// An Undefined system type matches any part.
+		/// A NONE system type matches any part.
 		/// </summary>
 		public bool HasMagiCADSystem(MagiDefines.EWA_SystemType System_EWA_Type_ID)
 		{
@@ -211,7 +211,7 @@ namespace SyviRia.BusinessLogic
 
 
 		/// <summary>
-		/// With Undefined, this returns the part's own SystemID. It returns null when no connection
+		/// With NONE, this returns the part's own SystemID. It returns null when no connection
 		/// has the requested type.
 		/// </summary>
 		public string GetMagiCADSystem(MagiDefines.EWA_SystemType System_EWA_Type_ID)
@@ -382,8 +382,8 @@ namespace SyviRia.BusinessLogic
 
 			this.Position = mCUtils.GetPartAttribute<Point3D>(this.ACAD_Handle, "/part/position/wcs");
 
-			var ugh = JigglerUtils.Jigg(pkg, this.Position);
-			if(ugh != JigglerUtils.JigglingResult.Success)
+			var jigResult = JigglerUtils.Jigg(pkg, this.Position);
+			if(jigResult != JigglerUtils.JigglingResult.Success)
 			{
 				// If the drag does not succeed, the whole package, including the main part, is
 				// erased and false is returned.

@@ -130,10 +130,10 @@ namespace SyviRia.UI
         {
             // Deferred to ContextIdle so the list and the preview host are filled only after
             // layout has finished. UpdatePart is called here only when there is no part list,
-            // because otherwise setting SelectedIndex in UpdaatePartsList raises SelectionChanged,
+            // because otherwise setting SelectedIndex in UpdatePartsList raises SelectionChanged,
             // which already calls UpdatePart.
             this.Dispatcher.BeginInvoke(new Action(() => {
-                                                        UpdaatePartsList();
+                                                        UpdatePartsList();
                                                         if (data.AHU == null)
                                                         {
                                                             UpdatePart();
@@ -190,7 +190,7 @@ namespace SyviRia.UI
             );
         }
 
-        private void UpdaatePartsList()
+        private void UpdatePartsList()
         {
             // While this flag is set, SelectionChanged writes neither the height text box into
             // Position.Z nor the system combos into the part. Without it, clearing and repopulating
@@ -623,7 +623,7 @@ namespace SyviRia.UI
                 part = (IV_Produkt_Magi_Part)data.AHU[current_part_index];
                 if (!part.IsComponent)
                 {
-                    //MagiCAD Systemb handling
+                    //MagiCAD Systems handling
                     SetFromSystemComboToMCSystems(MCSystemUnitCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_NONE);
                     SetFromSystemComboToMCSystems(MCSystemSupplyCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_SUPPLY);
                     SetFromSystemComboToMCSystems(MCSystemOutdoorCB, MagiDefines.EWA_SystemType.EWA_SUBSYSTEMTYPE_OUTDOOR);
@@ -669,10 +669,10 @@ namespace SyviRia.UI
 
             for (int index = 1; index < gView.Columns.Count; index++)
                 workingWidth -= gView.Columns[index].ActualWidth;
-            var remainingSpace = 70; //minimum width
+            var minimumWidth = 70;
 
-            if (workingWidth < remainingSpace)
-                workingWidth = remainingSpace;
+            if (workingWidth < minimumWidth)
+                workingWidth = minimumWidth;
 
             gView.Columns[0].Width = workingWidth;
 
@@ -723,7 +723,7 @@ namespace SyviRia.UI
                             {
                                 current_part_index = 0;
                             }
-                            UpdaatePartsList();
+                            UpdatePartsList();
                         }
                     }
                 }
@@ -760,8 +760,8 @@ namespace SyviRia.UI
                 bool somethingSelected = false;
 
                 // Components map their one system type (the string from GetComponentSystemType)
-                // onto the UnselectedSystemType slot, using the system chosen for that type. A
-                // type string not listed leaves the component unchanged.
+                // onto the NONE slot, using the system chosen for that type. A type string not
+                // listed leaves the component unchanged.
                 foreach(AHU_Part part in data.AHU)
                 {
                     IV_Produkt_Magi_Part ivp_part = part as IV_Produkt_Magi_Part;

@@ -170,10 +170,10 @@ namespace Welvidor.CADAHU
         }
         [XmlIgnore]
         public List<double> SoundAttenuation_dB
-        { get { return TypeConversion.GetListFromSpaceDelimeteredString<double>(Properties.GetPropertyValue<string>("SoundAttenuation_dB", "")); } }
+        { get { return TypeConversion.GetListFromSpaceDelimitedString<double>(Properties.GetPropertyValue<string>("SoundAttenuation_dB", "")); } }
         [XmlIgnore]
         public List<double> SoundGeneration_dB
-        { get { return TypeConversion.GetListFromSpaceDelimeteredString<double>(Properties.GetPropertyValue<string>("SoundGeneration_dB", "")); } }
+        { get { return TypeConversion.GetListFromSpaceDelimitedString<double>(Properties.GetPropertyValue<string>("SoundGeneration_dB", "")); } }
         [XmlIgnore]
         public double DpCurve_Qv_ls
         { get { return Properties.GetPropertyValue<double>("DpCurve_Qv_ls", 0); } }

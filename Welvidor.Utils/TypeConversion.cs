@@ -9,7 +9,7 @@ namespace Welvidor.Utils
         /// Reads a list such as "63 63 78" as invariant text. An empty slot between two spaces
         /// gives the default value, so positions stay aligned; an empty string gives no items.
         /// </summary>
-        public static List<T> GetListFromSpaceDelimeteredString<T>(string text)
+        public static List<T> GetListFromSpaceDelimitedString<T>(string text)
         {
             List<T> list = new List<T>();
             if (string.IsNullOrWhiteSpace(text))
