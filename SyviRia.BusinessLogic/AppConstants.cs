@@ -93,7 +93,7 @@ namespace SyviRia.BusinessLogic
             }
             catch (Exception e)
             {
-                Welvidor.Utils.ApplicationException Ie = new Welvidor.Utils.ApplicationException(e.Message);
+                new Welvidor.Utils.ApplicationException(e.Message);
             }
             // With a null or empty filename, the folder path itself is returned.
             if (filename != null && filename != "")

@@ -272,7 +272,6 @@ namespace SyviRia.BusinessLogic
 
 		private bool SetGeometryForTheCustomObject()
 		{
-			bool retval = false;
 			MagiComUtils mCUtils = MagiComUtils.GetMagiComUtilsInstance();
 			Point3D 
 				ext0 = new Point3D(),
@@ -287,8 +286,7 @@ namespace SyviRia.BusinessLogic
 			}
 			if(gotExt) mCUtils.SetPartCustomExtents(this.ACAD_Handle, ext0, ext1);
 
-			retval = true;
-			return retval;
+			return true;
 		}
 		/// <summary>
 		/// Every entry in Connections must be a MagiCAD_AHU_Connection, or the cast in the loop

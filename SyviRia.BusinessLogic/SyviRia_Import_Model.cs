@@ -61,8 +61,6 @@ namespace SyviRia.BusinessLogic
         //-------------------------------------------------------------------------
         private bool UnzipArchive(string TargetDirectory, string ZipFileName, out string xmlFilePath)
         {
-            bool RetVal = false;
-
             xmlFilePath = "";
 
             using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(ZipFileName))
@@ -91,9 +89,7 @@ namespace SyviRia.BusinessLogic
             }
 
             // An archive with no .xml entry has nothing to import.
-            RetVal = xmlFilePath != "";
-
-            return RetVal;
+            return xmlFilePath != "";
         }
 
         //-------------------------------------------------------------------------
@@ -357,7 +353,7 @@ namespace SyviRia.BusinessLogic
                 // 0 - element
                 // 1 - component
 
-                if (!OnlyComponents || type == 1)
+                if (!OnlyComponents || type == IV_Produkt_Magi_Part.TYPE_COMPONENT)
                 {
                     IV_Produkt_Magi_Part part = new IV_Produkt_Magi_Part();
 
@@ -373,9 +369,9 @@ namespace SyviRia.BusinessLogic
                         throw new ApplicationException(string.Format("refdxf is missing"));
                     }
 
-                    part.Type = int.Parse(module.GetAttribute("type", ""));
+                    part.Type = type;
 
-                    if (part.Type == 1)
+                    if (part.Type == IV_Produkt_Magi_Part.TYPE_COMPONENT)
                     {
                         part.IsComponent = true;
                     }
@@ -388,7 +384,7 @@ namespace SyviRia.BusinessLogic
 
                     ImportConnections(ref part, module);
 
-                    if (type == 0)
+                    if (type == IV_Produkt_Magi_Part.TYPE_UNIT)
                     {
                         // Unit modules carry the unit-level properties, so the general info and
                         // presentation data must be read before the modules.
@@ -408,8 +404,6 @@ namespace SyviRia.BusinessLogic
         //-------------------------------------------------------------------------
         private bool ImportParts(string XmlFileName, bool OnlyComponents)
         {
-            bool RetVal = false;
-
             XPathDocument doc = new XPathDocument(XmlFileName);
             XPathNavigator navigator = doc.CreateNavigator();
 
@@ -420,9 +414,7 @@ namespace SyviRia.BusinessLogic
             ImportPresentationData(ref model.AHU.Properties, navigator);
             ImportModules(ref model.AHU, navigator, OnlyComponents);
 
-            RetVal = true;
-
-            return RetVal;
+            return true;
         }
 
         //-------------------------------------------------------------------------

@@ -292,9 +292,9 @@ namespace SyviRia.UI
                 IV_Produkt_Magi_Part part = data.AHU[current_part_index] as IV_Produkt_Magi_Part;
                 if (part != null)
                 {
-                    // Type 0 parts show their own properties. Other parts list each connection
+                    // Unit parts show their own properties. Other parts list each connection
                     // under a header row with empty name, value and unit fields.
-                    if (part.Type == 0)
+                    if (part.Type == IV_Produkt_Magi_Part.TYPE_UNIT)
                     {
                         if(data.AHU != null)
                             dlg_properties.AddRange(part.Properties);
@@ -342,7 +342,7 @@ namespace SyviRia.UI
                     con.Direction,
                     con.Normal,
                     arrow_length,
-                    (short)ACADUtils.GetACADColorIndexFromRGB(MagiDefines.GetSystemColor(con.GetSystemTypeEWA())),
+                    ACADUtils.GetACADColorIndexFromRGB(MagiDefines.GetSystemColor(con.GetSystemTypeEWA())),
                     con.IsFlowInsideUnit()
                 );
             }
@@ -541,7 +541,7 @@ namespace SyviRia.UI
             bool isEnabled = false;
             if (part != null)
             {
-                isEnabled = IsPartSelected() && ((Magi_Part)data.AHU[current_part_index]).HasMagiCADSystem(system_type_id);
+                isEnabled = IsPartSelected() && part.HasMagiCADSystem(system_type_id);
             }
 
             system_label.IsEnabled = isEnabled;
